@@ -1558,10 +1558,10 @@ namespace SaleSystemDemo {
                 Parameter("Total Amount", "2.99"),
                 Parameter("Currency", "USD"),
                 Parameter("Transaction Reference", reference),
-                Parameter("Transaction Type", TransactionType.Sale),
+                Parameter("Transaction Type", TransactionType.sale),
                 Parameter("Cash Back", "1.00"),
                 Parameter("Gratuity", "1.00"),
-                Parameter("Card Entry Mode", CardDataReadingCode.ManuallyKeyedICCReader),
+                Parameter("Card Entry Mode", CardDataReadingCode.ContactlessICC),
                 Parameter("Run In Background", true),
                 Parameter("Sale Items", 3))) {
                 return;
@@ -1595,10 +1595,10 @@ namespace SaleSystemDemo {
                 Parameter("Total Amount", "0.99"),
                 Parameter("Currency", "USD"),
                 Parameter("Transaction Reference", reference),
-                Parameter("Transaction Type", TransactionType.PreAuth),
+                Parameter("Transaction Type", TransactionType.preAuth),
                 Parameter("Gratuity", "10"),
                 Parameter("Card Brand", "UNIONPAY"),
-                Parameter("Card Entry Mode", CardDataReadingCode.ManuallyKeyedICCReader))) {
+                Parameter("Card Entry Mode", CardDataReadingCode.ContactlessICC))) {
                 return;
             }
             try {
@@ -1690,7 +1690,7 @@ namespace SaleSystemDemo {
                 Parameter("Transaction Reference", reference),
                 Parameter("Original Transaction Reference", original.TransactionReference),
                 Parameter("Original Transaction Date Time", original.TransactionDateTime),
-                Parameter("Reason", ReversalReasonCode.System_time_out_no_response))) {
+                Parameter("Reason", ReversalReasonCode.customerCancellation))) {
                 return;
             }
             try {
@@ -1721,7 +1721,7 @@ namespace SaleSystemDemo {
                 Parameter("Transaction Reference", reference),
                 Parameter("Original Transaction Reference", original.TransactionReference),
                 Parameter("Original Transaction Date Time", original.TransactionDateTime),
-                Parameter("Amount Qualifier", TypeOfAmountCode.PreAuthorized))) {
+                Parameter("Amount Qualifier", TypeOfAmountCode.capture))) {
                 return;
             }
             try {
@@ -1744,7 +1744,7 @@ namespace SaleSystemDemo {
         private void StartBalanceInquiry() {
             if (!TryBeginOperation("Balance Inquiry",
                 Parameter("Account Reference", "CHECKING-001"),
-                Parameter("Account Type", CardAccountTypeCode.Savings),
+                Parameter("Account Type", CardAccountTypeCode.credit),
                 Parameter("Cashier", "1234567890"),
                 Parameter("Merchant", "Burger Bliss"))) {
                 return;
@@ -1793,7 +1793,7 @@ namespace SaleSystemDemo {
 
         private void StartReconciliation() {
             if (!TryBeginOperation("Reconciliation",
-                Parameter("Reconciliation Type", ReconciliationTypeCode.EndOfDay),
+                Parameter("Reconciliation Type", ReconciliationTypeCode.eodForDateAndTime),
                 Parameter("Acquirer", "testAcquirerIdentification"),
                 Parameter("POI Reconciliation ID", "00001"))) {
                 return;
@@ -1894,8 +1894,8 @@ namespace SaleSystemDemo {
         private void StartDisplay() {
             string content = DemoDefaults.NextDisplayMessage();
             if (!TryBeginOperation("Display",
-                Parameter("Format", OutputFormatCode.PayExplorerFormattedContent),
-                Parameter("Destination", ReceiptOutputTarget.SmartPedOperatorDisplay),
+                Parameter("Format", OutputFormatCode.PlainText),
+                Parameter("Destination", ReceiptOutputTarget.CustomerDisplay),
                 Parameter("Minimum Display Time", 30),
                 Parameter("Response Required", true),
                 Parameter("Content", content))) {
@@ -1961,7 +1961,7 @@ namespace SaleSystemDemo {
                 Parameter("Original Transaction Reference", originalTransactionReference),
                 Parameter("Initiating Party", "00000003"),
                 Parameter("Receipt Reprint", true),
-                Parameter("Original Transaction Type", TransactionType.Sale))) {
+                Parameter("Original Transaction Type", TransactionType.sale))) {
                 return;
             }
             try {
@@ -2072,6 +2072,7 @@ namespace SaleSystemDemo {
                 // ClientSize excludes the window frame, so the PNG contains only the form content.
                 using (var bitmap = new Bitmap(ClientSize.Width, ClientSize.Height)) {
                     DrawToBitmap(bitmap, new Rectangle(Point.Empty, ClientSize));
+                    DrawVisibleChildren(this, bitmap);
                     bitmap.Save(path, ImageFormat.Png);
                 }
                 Hide();
@@ -2085,6 +2086,16 @@ namespace SaleSystemDemo {
         private static void PerformLayoutTree(Control root) {
             root.PerformLayout();
             foreach (Control child in root.Controls) { PerformLayoutTree(child); }
+        }
+
+        // Mono's DrawToBitmap paints only the control itself, so each visible child is painted over
+        // its parent at its place in the form; where children are already painted this repeats them.
+        private void DrawVisibleChildren(Control parent, Bitmap bitmap) {
+            foreach (Control child in parent.Controls) {
+                if (!child.Visible) { continue; }
+                child.DrawToBitmap(bitmap, new Rectangle(PointToClient(parent.PointToScreen(child.Location)), child.Size));
+                DrawVisibleChildren(child, bitmap);
+            }
         }
     }
 }
