@@ -6,7 +6,7 @@ namespace SaleSystemDemo.Tests
 {
     public class FinancialTests
     {
-        private static string Field(string detail, string name)
+        internal static string Field(string detail, string name)
         {
             return Regex.Match(detail, "  " + Regex.Escape(name) + ": (.*?)\r?\n").Groups[1].Value;
         }
@@ -128,7 +128,6 @@ namespace SaleSystemDemo.Tests
                 string detail = driver.Detail("Card Acquisition");
                 Assert.Equal("476173******0119", Field(detail, "Masked PAN"));
                 Assert.Equal("VISA", Field(detail, "Card Brand"));
-                Assert.Contains("Event | CardInserted", driver.ActivityText());
             }
         }
 

@@ -90,9 +90,9 @@ namespace SaleSystemDemo.Tests
         /// <summary>
         /// The newest activity row of this operation or source; its Tag is the row's ActivityEntry.
         /// </summary>
-        internal DataGridViewRow Row(string operation)
+        internal DataGridViewRow Row(string operation, string type = "Transaction")
         {
-            return ActivityGrid.Rows.Cast<DataGridViewRow>().FirstOrDefault(row => (string)row.Cells[2].Value == operation);
+            return ActivityGrid.Rows.Cast<DataGridViewRow>().FirstOrDefault(row => (string)row.Cells[1].Value == type && (string)row.Cells[2].Value == operation);
         }
 
         internal string State(string operation)
@@ -112,14 +112,14 @@ namespace SaleSystemDemo.Tests
             return State(operation);
         }
 
-        internal string Detail(string operation)
+        internal string Detail(string operation, string type = "Transaction")
         {
-            return Entry(operation).Detail;
+            return Entry(operation, type).Detail;
         }
 
-        private ActivityEntry Entry(string operation)
+        private ActivityEntry Entry(string operation, string type = "Transaction")
         {
-            DataGridViewRow row = Row(operation);
+            DataGridViewRow row = Row(operation, type);
             return row == null ? null : (ActivityEntry)row.Tag;
         }
 
