@@ -59,9 +59,10 @@ namespace SaleSystemDemo.Tests
         /// <summary>
         /// Brings the button's tab pages to the front, as a user would, then clicks it.
         /// </summary>
-        internal void Click(string text)
+        internal void Click(string text, string groupTitle = null)
         {
-            Button button = Find<Button>(candidate => candidate.Text == text);
+            Control scope = groupTitle == null ? (Control)Form : Find<GroupBox>(group => group.Text == groupTitle);
+            Button button = All(scope).OfType<Button>().First(candidate => candidate.Text == text);
             for (Control parent = button.Parent; parent != null; parent = parent.Parent)
             {
                 TabPage page = parent as TabPage;
@@ -73,6 +74,26 @@ namespace SaleSystemDemo.Tests
 
             Application.DoEvents();
             button.PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// The text box labelled "label:" in the group of this title.
+        /// </summary>
+        internal TextBox TextField(string groupTitle, string label)
+        {
+            GroupBox group = Find<GroupBox>(candidate => candidate.Text == groupTitle);
+            return All(group).OfType<TextBox>().First(box => box.Parent.Controls.OfType<Label>().Any(caption => caption.Text == label + ":"));
+        }
+
+        /// <summary>
+        /// Selects the grid's row that holds this text, as a click on it would.
+        /// </summary>
+        internal void Select(DataGridView grid, string text)
+        {
+            DataGridViewRow row = grid.Rows.Cast<DataGridViewRow>().First(candidate => candidate.Cells.Cast<DataGridViewCell>().Any(cell => Equals(cell.Value, text)));
+            grid.CurrentCell = row.Cells[0];
+            row.Selected = true;
             Application.DoEvents();
         }
 
