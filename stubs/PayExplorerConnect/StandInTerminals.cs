@@ -1,4 +1,4 @@
-// Stand-in for the payment terminals behind the SDK: two in-process terminals and the card that they
+// Stand-in for the payment-terminal SDK: the two in-process terminals behind it and the card that they
 // read. They route, answer and journal every exchange without a network or a serial port.
 using System;
 using System.Collections.Generic;
