@@ -3,16 +3,12 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
+using static SaleSystemDemo.Tests.FormDriver;
 
 namespace SaleSystemDemo.Tests
 {
     public class DeviceAndSystemTests
     {
-        private static string Field(string detail, string name)
-        {
-            return FinancialTests.Field(detail, name);
-        }
-
         [Fact]
         public void TransmissionEchoesTheMessage()
         {
@@ -28,14 +24,14 @@ namespace SaleSystemDemo.Tests
         {
             using (FormDriver driver = new FormDriver())
             {
+                int EscHexLength() => int.Parse(Regex.Match(driver.Detail("Print"), "ESC Hex Length: ([0-9]+)").Groups[1].Value);
                 Assert.Equal("Completed", driver.Run("Print"));
-                int withoutPayment = int.Parse(Regex.Match(driver.Detail("Print"), "ESC Hex Length: ([0-9]+)").Groups[1].Value);
+                int withoutPayment = EscHexLength();
 
                 driver.Run("Payment");
                 string trace = "Trace no:" + Field(driver.Detail("Payment"), "Transaction Reference") + "\nTOTAL AMOUNT:2.99\n" + new string('-', 30) + "\n";
                 Assert.Equal("Completed", driver.Run("Print"));
-                int withPayment = int.Parse(Regex.Match(driver.Detail("Print"), "ESC Hex Length: ([0-9]+)").Groups[1].Value);
-                Assert.Equal(withoutPayment + 2 * trace.Length, withPayment);
+                Assert.Equal(withoutPayment + 2 * trace.Length, EscHexLength());
             }
         }
 

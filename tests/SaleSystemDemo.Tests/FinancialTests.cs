@@ -1,16 +1,11 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
 using Xunit;
+using static SaleSystemDemo.Tests.FormDriver;
 
 namespace SaleSystemDemo.Tests
 {
     public class FinancialTests
     {
-        internal static string Field(string detail, string name)
-        {
-            return Regex.Match(detail, "  " + Regex.Escape(name) + ": (.*?)\r?\n").Groups[1].Value;
-        }
-
         [Fact]
         public void PaymentShowsIntermediateThenCompletesAndBecomesLatest()
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -142,6 +143,14 @@ namespace SaleSystemDemo.Tests
         {
             DataGridViewRow row = Row(operation, type);
             return row == null ? null : (ActivityEntry)row.Tag;
+        }
+
+        /// <summary>
+        /// The value of a "  Name: value" line of a result record, or empty where there is none.
+        /// </summary>
+        internal static string Field(string detail, string name)
+        {
+            return Regex.Match(detail, "  " + Regex.Escape(name) + ": (.*?)\r?\n").Groups[1].Value;
         }
 
         internal string ActivityText()

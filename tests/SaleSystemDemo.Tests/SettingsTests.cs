@@ -31,7 +31,7 @@ namespace SaleSystemDemo.Tests
         private string Recipient(string operation)
         {
             _driver.Run(operation);
-            return FinancialTests.Field(_driver.Detail(operation), "Recipient");
+            return FormDriver.Field(_driver.Detail(operation), "Recipient");
         }
 
         private void StartDiscovery()
