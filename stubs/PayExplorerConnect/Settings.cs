@@ -230,7 +230,7 @@ namespace PayExplorerConnect
 
         public static bool AddDeviceAccessList(List<WhiteDeviceInfo> devices)
         {
-            if (devices == null || devices.Count == 0 || devices.Any(device => device == null || string.IsNullOrWhiteSpace(device.sn)))
+            if (devices.Any(device => string.IsNullOrWhiteSpace(device.sn)))
             {
                 return false;
             }
@@ -252,9 +252,9 @@ namespace PayExplorerConnect
             bool removed = false;
             lock (StandInTerminals.Sync)
             {
-                foreach (WhiteDeviceInfo device in devices ?? new List<WhiteDeviceInfo>())
+                foreach (WhiteDeviceInfo device in devices)
                 {
-                    removed |= device != null && device.sn != null && StandInTerminals.AccessList.Remove(device.sn);
+                    removed |= StandInTerminals.AccessList.Remove(device.sn);
                 }
             }
 
