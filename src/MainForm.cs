@@ -243,12 +243,13 @@ namespace SaleSystemDemo {
                 && !string.Equals(operation, "Abort", StringComparison.Ordinal);
         }
 
-        private void HandleOperationError(string operation, int code, string message) {
+        private void HandleOperationError(string operation, int code, string message, bool fromCallback = true) {
             RunOnUiThread(delegate {
                 _pendingOperationDetails.Remove(operation);
                 // An SDK error callback carries no Exchange ID. The newest active row of this
-                // operation is assumed to be the one that failed.
-                ExchangeActivity active = _state.MarkLatestActiveByOperation(operation, "Failed", "SDK error " + code.ToString() + " (callback omitted Exchange ID)");
+                // operation is assumed to be the one that failed. A start that threw locally made
+                // no exchange, so it leaves every active row running.
+                ExchangeActivity active = fromCallback ? _state.MarkLatestActiveByOperation(operation, "Failed", "SDK error " + code.ToString() + " (callback omitted Exchange ID)") : null;
                 if (active == null) { _state.RecordUntrackedFailure(); }
                 if (active == null) {
                     AppendResultCore("Error for " + operation + " (no Exchange ID available):\r\n");
@@ -1571,7 +1572,7 @@ namespace SaleSystemDemo {
                 PaymentExchange exchange = RetailerManager.ProvideFinancialService().NewPaymentExchange(parameter);
                 RecordExchangeStarted("Payment", exchange.StartAsyncExchange(HandlePaymentResult, HandlePaymentError));
             } catch (Exception error) {
-                HandleOperationError("Payment", -1, error.Message);
+                HandleOperationError("Payment", -1, error.Message, false);
             }
         }
 
@@ -1606,7 +1607,7 @@ namespace SaleSystemDemo {
                 PreAuthExchange exchange = RetailerManager.ProvideFinancialService().NewPreAuthExchange(parameter);
                 RecordExchangeStarted("PreAuth", exchange.StartAsyncExchange(HandlePreAuthResult, HandlePreAuthError));
             } catch (Exception error) {
-                HandleOperationError("PreAuth", -1, error.Message);
+                HandleOperationError("PreAuth", -1, error.Message, false);
             }
         }
 
@@ -1639,7 +1640,7 @@ namespace SaleSystemDemo {
                 PreAuthCompletionExchange exchange = RetailerManager.ProvideFinancialService().NewPreAuthCompletionExchange(parameter);
                 RecordExchangeStarted("PreAuth Completion", exchange.StartAsyncExchange(HandlePreAuthCompletionResult, HandlePreAuthCompletionError));
             } catch (Exception error) {
-                HandleOperationError("PreAuth Completion", -1, error.Message);
+                HandleOperationError("PreAuth Completion", -1, error.Message, false);
             }
         }
 
@@ -1669,7 +1670,7 @@ namespace SaleSystemDemo {
                 RefundExchange exchange = RetailerManager.ProvideFinancialService().NewRefundExchange(parameter);
                 RecordExchangeStarted("Refund", exchange.StartAsyncExchange(HandleRefundResult, HandleRefundError));
             } catch (Exception error) {
-                HandleOperationError("Refund", -1, error.Message);
+                HandleOperationError("Refund", -1, error.Message, false);
             }
         }
 
@@ -1698,7 +1699,7 @@ namespace SaleSystemDemo {
                 ReversalExchange exchange = RetailerManager.ProvideFinancialService().NewReversalExchange(parameter);
                 RecordExchangeStarted("Reversal", exchange.StartAsyncExchange(HandleReversalResult, HandleReversalError));
             } catch (Exception error) {
-                HandleOperationError("Reversal", -1, error.Message);
+                HandleOperationError("Reversal", -1, error.Message, false);
             }
         }
 
@@ -1729,7 +1730,7 @@ namespace SaleSystemDemo {
                 AuthAdjustmentExchange exchange = RetailerManager.ProvideFinancialService().NewAuthAdjustmentExchange(parameter);
                 RecordExchangeStarted("Auth Adjustment", exchange.StartAsyncExchange(HandleAuthAdjustmentResult, HandleAuthAdjustmentError));
             } catch (Exception error) {
-                HandleOperationError("Auth Adjustment", -1, error.Message);
+                HandleOperationError("Auth Adjustment", -1, error.Message, false);
             }
         }
 
@@ -1754,7 +1755,7 @@ namespace SaleSystemDemo {
                 BalanceInquiryExchange exchange = RetailerManager.ProvideFinancialService().NewBalanceInquiryExchange(parameter);
                 RecordExchangeStarted("Balance Inquiry", exchange.StartAsyncExchange(HandleBalanceInquiryResult, HandleBalanceInquiryError));
             } catch (Exception error) {
-                HandleOperationError("Balance Inquiry", -1, error.Message);
+                HandleOperationError("Balance Inquiry", -1, error.Message, false);
             }
         }
 
@@ -1778,7 +1779,7 @@ namespace SaleSystemDemo {
                 CardAcquisitionExchange exchange = RetailerManager.ProvideFinancialService().NewCardAcquisitionExchange(parameter);
                 RecordExchangeStarted("Card Acquisition", exchange.StartAsyncExchange(HandleCardAcquisitionResult, HandleCardAcquisitionError));
             } catch (Exception error) {
-                HandleOperationError("Card Acquisition", -1, error.Message);
+                HandleOperationError("Card Acquisition", -1, error.Message, false);
             }
         }
 
@@ -1803,7 +1804,7 @@ namespace SaleSystemDemo {
                 ReconciliationExchange exchange = RetailerManager.ProvideFinancialService().NewReconciliationExchange(parameter);
                 RecordExchangeStarted("Reconciliation", exchange.StartAsyncExchange(HandleReconciliationResult, HandleReconciliationError));
             } catch (Exception error) {
-                HandleOperationError("Reconciliation", -1, error.Message);
+                HandleOperationError("Reconciliation", -1, error.Message, false);
             }
         }
 
@@ -1853,7 +1854,7 @@ namespace SaleSystemDemo {
                 TransmissionExchange exchange = RetailerManager.ProvideDeviceService().NewTransmissionExchange(parameter);
                 RecordExchangeStarted("Transmission", exchange.StartAsyncExchange(HandleTransmissionResult, HandleTransmissionError));
             } catch (Exception error) {
-                HandleOperationError("Transmission", -1, error.Message);
+                HandleOperationError("Transmission", -1, error.Message, false);
             }
         }
 
@@ -1879,7 +1880,7 @@ namespace SaleSystemDemo {
                 PrintExchange exchange = RetailerManager.ProvideDeviceService().NewPrintExchange(parameter);
                 RecordExchangeStarted("Print", exchange.StartAsyncExchange(HandlePrintResult, HandlePrintError));
             } catch (Exception error) {
-                HandleOperationError("Print", -1, error.Message);
+                HandleOperationError("Print", -1, error.Message, false);
             }
         }
 
@@ -1906,7 +1907,7 @@ namespace SaleSystemDemo {
                 DisplayExchange exchange = RetailerManager.ProvideDeviceService().NewDisplayExchange(parameter);
                 RecordExchangeStarted("Display", exchange.StartAsyncExchange(HandleDisplayResult, HandleDisplayError));
             } catch (Exception error) {
-                HandleOperationError("Display", -1, error.Message);
+                HandleOperationError("Display", -1, error.Message, false);
             }
         }
 
@@ -1931,7 +1932,7 @@ namespace SaleSystemDemo {
                 NFCTagExchange exchange = RetailerManager.ProvideDeviceService().NewNFCTagExchange(parameter);
                 RecordExchangeStarted("NFC Tag", exchange.StartAsyncExchange(HandleNfcTagResult, HandleNfcTagError));
             } catch (Exception error) {
-                HandleOperationError("NFC Tag", -1, error.Message);
+                HandleOperationError("NFC Tag", -1, error.Message, false);
             }
         }
 
@@ -1969,7 +1970,7 @@ namespace SaleSystemDemo {
                     DemoOperationParameters.MessageStatus(originalExchangeId, originalTransactionReference));
                 RecordExchangeStarted("Message Status", exchange.StartAsyncExchange(HandleMessageStatusResult, HandleMessageStatusError), false);
             } catch (Exception error) {
-                HandleOperationError("Message Status", -1, error.Message);
+                HandleOperationError("Message Status", -1, error.Message, false);
             }
         }
 
@@ -1996,8 +1997,8 @@ namespace SaleSystemDemo {
                 return;
             }
             try {
-                // This is set before StartAsyncExchange. A result that arrives before the map
-                // entry exists can still find its target through the fallback.
+                // This is set before StartAsyncExchange. A result whose Exchange ID is not in the
+                // map can still find its target through the fallback.
                 _latestAbortTargetId = target.ExchangeId;
                 AbortParam parameter = DemoOperationParameters.Abort(target.ExchangeId);
                 string abortExchangeId = RetailerManager.ProvideSystemService().NewAbortExchange(parameter)
@@ -2009,24 +2010,28 @@ namespace SaleSystemDemo {
                     _abortTargetsByExchangeId[abortExchangeId] = target.ExchangeId;
                 }
             } catch (Exception error) {
-                HandleOperationError("Abort", -1, error.Message);
+                HandleOperationError("Abort", -1, error.Message, false);
             }
         }
 
         private void HandleAbortResult(AbortResult result) {
-            string abortExchangeId = result == null ? string.Empty : result.ExchangeIdentification;
-            if (string.IsNullOrWhiteSpace(abortExchangeId)) {
-                // Fall back to the latest active Abort row when the result omits the Exchange ID.
-                ExchangeActivity latestAbort = _state.FindLatestActive("Abort", false);
-                if (latestAbort != null) { abortExchangeId = latestAbort.ExchangeId; }
-            }
-            string targetExchangeId = null;
-            if (!string.IsNullOrWhiteSpace(abortExchangeId)) { _abortTargetsByExchangeId.TryGetValue(abortExchangeId, out targetExchangeId); }
-            if (string.IsNullOrWhiteSpace(targetExchangeId)) { targetExchangeId = _latestAbortTargetId; }
-            if (!string.IsNullOrWhiteSpace(abortExchangeId)) { _abortTargetsByExchangeId.Remove(abortExchangeId); }
-            _latestAbortTargetId = null;
-            // Success means SDK primitive accepted the ACK; target may already have finished/aborted.
-            CompleteOperation("Abort", result, () => RecordAcceptedAbortTarget(targetExchangeId, abortExchangeId));
+            // Abort callbacks come on SDK worker threads. The target map and state are touched
+            // only on the UI thread, after StartAbort has stored the mapping.
+            RunOnUiThread(delegate {
+                string abortExchangeId = result == null ? string.Empty : result.ExchangeIdentification;
+                if (string.IsNullOrWhiteSpace(abortExchangeId)) {
+                    // Fall back to the latest active Abort row when the result omits the Exchange ID.
+                    ExchangeActivity latestAbort = _state.FindLatestActive("Abort", false);
+                    if (latestAbort != null) { abortExchangeId = latestAbort.ExchangeId; }
+                }
+                string targetExchangeId = null;
+                if (!string.IsNullOrWhiteSpace(abortExchangeId)) { _abortTargetsByExchangeId.TryGetValue(abortExchangeId, out targetExchangeId); }
+                if (string.IsNullOrWhiteSpace(targetExchangeId)) { targetExchangeId = _latestAbortTargetId; }
+                if (!string.IsNullOrWhiteSpace(abortExchangeId)) { _abortTargetsByExchangeId.Remove(abortExchangeId); }
+                _latestAbortTargetId = null;
+                // Success means SDK primitive accepted the ACK; target may already have finished/aborted.
+                CompleteOperation("Abort", result, () => RecordAcceptedAbortTarget(targetExchangeId, abortExchangeId));
+            });
         }
 
         private void RecordAcceptedAbortTarget(string targetExchangeId, string abortExchangeId) {
@@ -2048,13 +2053,16 @@ namespace SaleSystemDemo {
         }
 
         private void HandleAbortError(int code, string message) {
-            ExchangeActivity latestAbort = _state.FindLatestActive("Abort", false);
-            // The SDK error callback gives no Exchange ID. The latest active Abort row is
-            // therefore assumed to be the failed one, and its target mapping is dropped so it
-            // cannot be reused.
-            if (latestAbort != null) { _abortTargetsByExchangeId.Remove(latestAbort.ExchangeId); }
-            _latestAbortTargetId = null;
-            HandleOperationError("Abort", code, message);
+            // Marshalled to the UI thread like HandleAbortResult.
+            RunOnUiThread(delegate {
+                ExchangeActivity latestAbort = _state.FindLatestActive("Abort", false);
+                // The SDK error callback gives no Exchange ID. The latest active Abort row is
+                // therefore assumed to be the failed one, and its target mapping is dropped so it
+                // cannot be reused.
+                if (latestAbort != null) { _abortTargetsByExchangeId.Remove(latestAbort.ExchangeId); }
+                _latestAbortTargetId = null;
+                HandleOperationError("Abort", code, message);
+            });
         }
 
         // Developer-only verification; no GUI path calls this method.
