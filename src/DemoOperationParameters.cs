@@ -325,8 +325,8 @@ namespace SaleSystemDemo
                 if (latestFinancial != null)
                 {
                     WriteText(stream, "Trace no:" + latestFinancial.TransactionReference + "\n");
-                    // The total is fixed text and does not read the amount from the reference.
-                    WriteText(stream, "TOTAL AMOUNT:2.99\n");
+                    // The total is the fixed Payment amount and is not read from the reference.
+                    WriteText(stream, "TOTAL AMOUNT:" + DemoDefaults.PaymentAmount + "\n");
                     WriteText(stream, "------------------------------\n");
                 }
 

@@ -1555,13 +1555,13 @@ namespace SaleSystemDemo {
         private void StartPayment() {
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("Payment",
-                Parameter("Requested Amount", "2.99"),
-                Parameter("Total Amount", "2.99"),
-                Parameter("Currency", "USD"),
+                Parameter("Requested Amount", DemoDefaults.PaymentAmount),
+                Parameter("Total Amount", DemoDefaults.PaymentAmount),
+                Parameter("Currency", DemoDefaults.Currency),
                 Parameter("Transaction Reference", reference),
                 Parameter("Transaction Type", TransactionType.sale),
-                Parameter("Cash Back", "1.00"),
-                Parameter("Gratuity", "1.00"),
+                Parameter("Cash Back", DemoDefaults.PaymentCashBack),
+                Parameter("Gratuity", DemoDefaults.PaymentGratuity),
                 Parameter("Card Entry Mode", CardDataReadingCode.ContactlessICC),
                 Parameter("Run In Background", true),
                 Parameter("Sale Items", 3))) {
@@ -1593,11 +1593,11 @@ namespace SaleSystemDemo {
         private void StartPreAuth() {
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("PreAuth",
-                Parameter("Total Amount", "0.99"),
-                Parameter("Currency", "USD"),
+                Parameter("Total Amount", DemoDefaults.PreAuthAmount),
+                Parameter("Currency", DemoDefaults.Currency),
                 Parameter("Transaction Reference", reference),
                 Parameter("Transaction Type", TransactionType.preAuth),
-                Parameter("Gratuity", "10"),
+                Parameter("Gratuity", DemoDefaults.FinancialGratuity),
                 Parameter("Card Brand", "UNIONPAY"),
                 Parameter("Card Entry Mode", CardDataReadingCode.ContactlessICC))) {
                 return;
@@ -1627,9 +1627,9 @@ namespace SaleSystemDemo {
             }
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("PreAuth Completion",
-                Parameter("Total Amount", "0.99"),
-                Parameter("Currency", "USD"),
-                Parameter("Gratuity", "10"),
+                Parameter("Total Amount", DemoDefaults.PreAuthAmount),
+                Parameter("Currency", DemoDefaults.Currency),
+                Parameter("Gratuity", DemoDefaults.FinancialGratuity),
                 Parameter("Transaction Reference", reference),
                 Parameter("Original Transaction Reference", preAuth.TransactionReference),
                 Parameter("Original Transaction Date Time", preAuth.TransactionDateTime))) {
@@ -1657,9 +1657,9 @@ namespace SaleSystemDemo {
             if (original == null) { return; }
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("Refund",
-                Parameter("Total Amount", "2.09"),
-                Parameter("Currency", "USD"),
-                Parameter("Gratuity", "10"),
+                Parameter("Total Amount", DemoDefaults.RefundAmount),
+                Parameter("Currency", DemoDefaults.Currency),
+                Parameter("Gratuity", DemoDefaults.FinancialGratuity),
                 Parameter("Transaction Reference", reference),
                 Parameter("Original Transaction Reference", original.TransactionReference),
                 Parameter("Original Transaction Date Time", original.TransactionDateTime))) {
@@ -1687,7 +1687,7 @@ namespace SaleSystemDemo {
             if (original == null) { return; }
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("Reversal",
-                Parameter("Currency", "USD"),
+                Parameter("Currency", DemoDefaults.Currency),
                 Parameter("Transaction Reference", reference),
                 Parameter("Original Transaction Reference", original.TransactionReference),
                 Parameter("Original Transaction Date Time", original.TransactionDateTime),
@@ -1716,9 +1716,9 @@ namespace SaleSystemDemo {
             if (original == null) { return; }
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("Auth Adjustment",
-                Parameter("Total Amount", "0.99"),
-                Parameter("Currency", "USD"),
-                Parameter("Gratuity", "10"),
+                Parameter("Total Amount", DemoDefaults.AdjustmentAmount),
+                Parameter("Currency", DemoDefaults.Currency),
+                Parameter("Gratuity", DemoDefaults.FinancialGratuity),
                 Parameter("Transaction Reference", reference),
                 Parameter("Original Transaction Reference", original.TransactionReference),
                 Parameter("Original Transaction Date Time", original.TransactionDateTime),
@@ -1746,8 +1746,8 @@ namespace SaleSystemDemo {
             if (!TryBeginOperation("Balance Inquiry",
                 Parameter("Account Reference", "CHECKING-001"),
                 Parameter("Account Type", CardAccountTypeCode.credit),
-                Parameter("Cashier", "1234567890"),
-                Parameter("Merchant", "Burger Bliss"))) {
+                Parameter("Cashier", DemoDefaults.AlternateCashierId),
+                Parameter("Merchant", DemoDefaults.BalanceMerchantName))) {
                 return;
             }
             try {
@@ -1771,7 +1771,7 @@ namespace SaleSystemDemo {
             string reference = DemoDefaults.NextTransactionReference();
             if (!TryBeginOperation("Card Acquisition",
                 Parameter("Transaction Reference", reference),
-                Parameter("Cashier", "1234567890"))) {
+                Parameter("Cashier", DemoDefaults.AlternateCashierId))) {
                 return;
             }
             try {
@@ -1795,7 +1795,7 @@ namespace SaleSystemDemo {
         private void StartReconciliation() {
             if (!TryBeginOperation("Reconciliation",
                 Parameter("Reconciliation Type", ReconciliationTypeCode.eodForDateAndTime),
-                Parameter("Acquirer", "testAcquirerIdentification"),
+                Parameter("Acquirer", DemoDefaults.AcquirerId),
                 Parameter("POI Reconciliation ID", "00001"))) {
                 return;
             }
@@ -1841,9 +1841,9 @@ namespace SaleSystemDemo {
 
         private void StartTransmission() {
             // The UTF-8 byte count of this text is logged as the message length.
-            byte[] message = Encoding.UTF8.GetBytes("Hello CallanexNPT");
+            byte[] message = Encoding.UTF8.GetBytes(DemoDefaults.TransmissionMessage);
             if (!TryBeginOperation("Transmission",
-                Parameter("Destination Address", "192.168.34.56"),
+                Parameter("Destination Address", DemoDefaults.TransmissionAddress),
                 Parameter("Message Length", message.Length),
                 Parameter("Maximum Transmission Time", 60),
                 Parameter("Maximum Waiting Time", 60))) {
@@ -1922,7 +1922,7 @@ namespace SaleSystemDemo {
 
         private void StartNfcTag() {
             if (!TryBeginOperation("NFC Tag",
-                Parameter("Message Content", "https://www.apple.com/"),
+                Parameter("Message Content", DemoDefaults.NfcMessage),
                 Parameter("Detect Count", 1),
                 Parameter("Maximum Waiting Time", 0))) {
                 return;
@@ -1960,7 +1960,7 @@ namespace SaleSystemDemo {
             if (!TryBeginOperation("Message Status",
                 Parameter("Original Exchange ID", originalExchangeId),
                 Parameter("Original Transaction Reference", originalTransactionReference),
-                Parameter("Initiating Party", "00000003"),
+                Parameter("Initiating Party", DemoDefaults.InitiatingPartyId),
                 Parameter("Receipt Reprint", true),
                 Parameter("Original Transaction Type", TransactionType.sale))) {
                 return;
