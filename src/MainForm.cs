@@ -23,8 +23,8 @@ namespace SaleSystemDemo {
         private Label _eventRegistrationLabel;
         private Label _latestEventLabel;
         private Label _activityCountLabel;
-        private DataGridView _exchangeGrid;
-        private RichTextBox _activityDetail;
+        private DataGridView _activityGrid;
+        private RichTextBox _activityFlowText;
         private GroupBox _globalOperationsGroup;
         private GroupBox _changingInformationGroup;
         private GroupBox _paymentAuthorizationGroup;
@@ -367,21 +367,21 @@ namespace SaleSystemDemo {
             flow.Append(detail.TrimEnd()).Append("\r\n\r\n");
             string appended = flow.ToString();
             _activityFlowLog.Append(appended);
-            if (_activityDetail != null) {
-                _activityDetail.AppendText(appended);
+            if (_activityFlowText != null) {
+                _activityFlowText.AppendText(appended);
                 ScrollActivityFlowToEnd();
             }
         }
 
         private void ScrollActivityFlowToEnd() {
-            if (_activityDetail == null) { return; }
-            _activityDetail.SelectionStart = _activityDetail.TextLength;
-            _activityDetail.SelectionLength = 0;
-            _activityDetail.ScrollToCaret();
+            if (_activityFlowText == null) { return; }
+            _activityFlowText.SelectionStart = _activityFlowText.TextLength;
+            _activityFlowText.SelectionLength = 0;
+            _activityFlowText.ScrollToCaret();
         }
 
         private void RenderActivity() {
-            if (_exchangeGrid == null) { return; }
+            if (_activityGrid == null) { return; }
             ActivityEntry selected = GetSelectedActivityEntry();
             // A newly added entry takes priority over the user's current selection, then the
             // preference is reset to -1 so it applies to one render only. Example: sequence 7 was
@@ -395,18 +395,18 @@ namespace SaleSystemDemo {
                 if (activity != null) { entry.State = activity.State; }
             }
 
-            _exchangeGrid.Rows.Clear();
+            _activityGrid.Rows.Clear();
             int selectedRow = -1;
             // Newest first. Rows are rebuilt from scratch each time, so row Tags always point at
             // the current ActivityEntry objects.
             foreach (ActivityEntry entry in _activityEntries.OrderByDescending(item => item.Sequence)) {
-                int rowIndex = _exchangeGrid.Rows.Add(
+                int rowIndex = _activityGrid.Rows.Add(
                     entry.OccurredAt.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
                     entry.Type,
                     entry.Source,
                     entry.ExchangeId,
                     entry.State);
-                DataGridViewRow row = _exchangeGrid.Rows[rowIndex];
+                DataGridViewRow row = _activityGrid.Rows[rowIndex];
                 row.Tag = entry;
                 if (string.Equals(entry.State, "Active", StringComparison.Ordinal)) {
                     row.DefaultCellStyle.BackColor = Color.FromArgb(255, 248, 225);
@@ -418,20 +418,20 @@ namespace SaleSystemDemo {
                 if (entry.Sequence == selectionSequence) { selectedRow = rowIndex; }
             }
             if (_activityCountLabel != null) { _activityCountLabel.Text = _activityEntries.Count.ToString(CultureInfo.InvariantCulture) + " entries"; }
-            _exchangeGrid.ClearSelection();
-            if (_exchangeGrid.Rows.Count > 0) {
+            _activityGrid.ClearSelection();
+            if (_activityGrid.Rows.Count > 0) {
                 // If the remembered row was cleared, the top row, which is the newest, is selected
                 // so Copy Detail has a target.
                 if (selectedRow < 0) { selectedRow = 0; }
-                _exchangeGrid.Rows[selectedRow].Selected = true;
-                _exchangeGrid.CurrentCell = _exchangeGrid.Rows[selectedRow].Cells[0];
+                _activityGrid.Rows[selectedRow].Selected = true;
+                _activityGrid.CurrentCell = _activityGrid.Rows[selectedRow].Cells[0];
             }
             UpdateActivitySelectionActions();
         }
 
         private ActivityEntry GetSelectedActivityEntry() {
-            if (_exchangeGrid == null || _exchangeGrid.SelectedRows.Count == 0) { return null; }
-            return _exchangeGrid.SelectedRows[0].Tag as ActivityEntry;
+            if (_activityGrid == null || _activityGrid.SelectedRows.Count == 0) { return null; }
+            return _activityGrid.SelectedRows[0].Tag as ActivityEntry;
         }
 
         private void UpdateActivitySelectionActions() {
@@ -455,7 +455,7 @@ namespace SaleSystemDemo {
             foreach (ActivityEntry entry in _activityEntries.Where(item => item.IsTransaction)) { _transactionEntries[entry.ExchangeId] = entry; }
             _diagnosticLog.Clear();
             _activityFlowLog.Clear();
-            if (_activityDetail != null) { _activityDetail.Clear(); }
+            if (_activityFlowText != null) { _activityFlowText.Clear(); }
             RenderActivity();
         }
 
@@ -783,11 +783,11 @@ namespace SaleSystemDemo {
             };
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 64F));
             body.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 36F));
-            _exchangeGrid = CreateActivityGrid();
-            body.Controls.Add(_exchangeGrid, 0, 0);
+            _activityGrid = CreateActivityGrid();
+            body.Controls.Add(_activityGrid, 0, 0);
             var detailGroup = new GroupBox { Text = "Activity Flow (all entries, non-sensitive)", Dock = DockStyle.Fill, Padding = new Padding(6), Margin = new Padding(8, 0, 0, 0) };
-            _activityDetail = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.FromArgb(15, 23, 42), ForeColor = Color.FromArgb(226, 232, 240), BorderStyle = BorderStyle.None, Font = new Font("Consolas", 9F) };
-            detailGroup.Controls.Add(_activityDetail);
+            _activityFlowText = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Color.FromArgb(15, 23, 42), ForeColor = Color.FromArgb(226, 232, 240), BorderStyle = BorderStyle.None, Font = new Font("Consolas", 9F) };
+            detailGroup.Controls.Add(_activityFlowText);
             body.Controls.Add(detailGroup, 1, 0);
             panelLayout.Controls.Add(body, 0, 1);
             _activityPanel.Controls.Add(panelLayout);
