@@ -57,7 +57,7 @@ namespace SaleSystemDemo
                     .Build());
             }
 
-            PaymentParam.Builder builder = new PaymentParam.Builder()
+            return new PaymentParam.Builder()
                 .CashierIdentification(DemoDefaults.CashierId)
                 .RunInBackground(true)
                 .ValueAddedTax(taxes)
@@ -73,9 +73,7 @@ namespace SaleSystemDemo
                 {
                     merchantDisplay,
                     customerDisplay
-                });
-
-            return builder
+                })
                 .MobilePhone(new List<string> { "13600136000", "13800138000" })
                 .EmailAddress("test@qq.com")
                 .MerchantIdentification(DemoDefaults.MerchantId)

@@ -2044,8 +2044,7 @@ namespace SaleSystemDemo {
             if (target.IsActive && _state.MarkFinished(targetExchangeId, "Aborted", "Abort accepted by SDK control Exchange " + abortExchangeId)) {
                 text = "Abort accepted; active target marked Aborted: " + targetExchangeId + ".\r\n";
             } else {
-                string preservedState = target.State;
-                text = "Abort accepted for ended target " + targetExchangeId + "; original state preserved: " + preservedState + ".\r\n";
+                text = "Abort accepted for ended target " + targetExchangeId + "; original state preserved: " + target.State + ".\r\n";
                 _state.AppendDetail(targetExchangeId, text);
             }
             AppendResultCore(text);
